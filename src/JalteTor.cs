@@ -233,6 +233,7 @@ namespace JalteTor
                     Directory.CreateDirectory(Path.Combine(workspace, "public"));
                     Directory.CreateDirectory(Path.Combine(workspace, "public/audio"));
                     Directory.CreateDirectory(Path.Combine(workspace, "public/images"));
+                    Directory.CreateDirectory(Path.Combine(workspace, "public/images/receipts"));
                     Directory.CreateDirectory(Path.Combine(workspace, "public/libs"));
                     Directory.CreateDirectory(Path.Combine(workspace, "public/style"));
                     Directory.CreateDirectory(Path.Combine(workspace, "views"));
