@@ -5,7 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Dynamic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -45,15 +47,14 @@ namespace EdgeJs
 
                 var node = Process.Start(new ProcessStartInfo("node", "-e \"" + Bridge + "\"")
                 {
-                    UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+                    UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                    StandardOutputEncoding = Encoding.UTF8
                 });
+                var stdin = new StreamWriter(node.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true };
                 Action<object> send = message =>
                 {
-                    lock (node)
-                    {
-                        node.StandardInput.WriteLine(JsonConvert.SerializeObject(message));
-                        node.StandardInput.Flush();
-                    }
+                    lock (stdin)
+                        stdin.WriteLine(JsonConvert.SerializeObject(message));
                 };
                 send(new { code = code, data = data, funcs = funcs.Keys });
 
