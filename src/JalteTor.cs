@@ -153,8 +153,8 @@ namespace JalteTor
                 //start express
                 try
                 {
-                    var helloWorld = File.ReadAllText("express_srv.js");
-                    var func = Edge.Func(helloWorld);
+                    var script = File.ReadAllText("express_srv.js");
+                    var func = Edge.Func(script);
 
                     await func(new { 
                         port = nport, 
