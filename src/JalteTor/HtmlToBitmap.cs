@@ -98,8 +98,8 @@ namespace JalteTor
                     {
                         destinationDeviceContext = destinationGraphics.GetHdc();
                         var objComObject = obj as IViewObject;
-                        objComObject.Draw((uint)1, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
-                            destinationDeviceContext, ref r, IntPtr.Zero, IntPtr.Zero, (uint)0);
+                        objComObject.Draw(1, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
+                            destinationDeviceContext, ref r, IntPtr.Zero, IntPtr.Zero, 0);
 
                     }
                     finally
