@@ -128,9 +128,7 @@ namespace JalteTor
                         img2.Save(data.rootpath + "public/" + url, ImageFormat.Png);
                     }
                 }
-                string answer = "{ \"url\": \"/" + url + "\" }";
-
-                return answer;
+                return "{ \"url\": \"/" + url + "\" }";
             }
 
             public static async void Start()
