@@ -1,4 +1,4 @@
-// Stand-in for EdgeJs (Edge.js), which scripts Node.js inside a .NET process on Windows only and is
+// Stand-in for EdgeJs (Edge.js), which scripts Node.js inside a .NET process and is
 // not served by NuGet: runs the code in a `node` child process and calls the .NET functions back over
 // its stdin/stdout, one JSON message a line.
 using System;
